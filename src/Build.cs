@@ -23,12 +23,12 @@ namespace CopperMesaMod
             return g;
         }
 
-        public static GameObject MeshObj(Transform parent, string name, Mesh mesh, Material[] mats, bool collider)
+        public static GameObject MeshObj(Transform parent, string name, Mesh mesh, Material[] mats, bool collide)
         {
             var g = Obj(parent, name);
             g.AddComponent<MeshFilter>().sharedMesh = mesh;
             g.AddComponent<MeshRenderer>().sharedMaterials = mats;
-            if (collider) g.AddComponent<MeshCollider>().sharedMesh = mesh;
+            if (collide) g.AddComponent<MeshCollider>().sharedMesh = mesh;
             return g;
         }
 
@@ -74,11 +74,11 @@ namespace CopperMesaMod
 
         // ---------- primitives -----------------------------------------------------------
 
-        public static GameObject Box(Transform parent, Vector3 pos, Vector3 size, Material m, float yaw = 0f, bool solid = false, string name = "box")
-            => S2_CM.FybCommon.FortifyApi.Part(parent, PrimitiveType.Cube, pos, size, m, new Vector3(0f, yaw, 0f), solid, name);
+        public static GameObject Box(Transform parent, Vector3 pos, Vector3 size, Material m, float yaw = 0f, bool collider = false, string name = "box")
+            => S2_CM.FybCommon.FortifyApi.Part(parent, PrimitiveType.Cube, pos, size, m, new Vector3(0f, yaw, 0f), collider, name);
 
-        public static GameObject Cyl(Transform parent, Vector3 pos, float radius, float height, Material m, bool solid = false, string name = "cyl")
-            => S2_CM.FybCommon.FortifyApi.Part(parent, PrimitiveType.Cylinder, pos, new Vector3(radius * 2f, height * 0.5f, radius * 2f), m, null, solid, name);
+        public static GameObject Cyl(Transform parent, Vector3 pos, float radius, float height, Material m, bool collider = false, string name = "cyl")
+            => S2_CM.FybCommon.FortifyApi.Part(parent, PrimitiveType.Cylinder, pos, new Vector3(radius * 2f, height * 0.5f, radius * 2f), m, null, collider, name);
 
         public static GameObject Ball(Transform parent, Vector3 pos, Vector3 size, Material m, string name = "ball")
             => S2_CM.FybCommon.FortifyApi.Part(parent, PrimitiveType.Sphere, pos, size, m, null, false, name);
@@ -87,7 +87,7 @@ namespace CopperMesaMod
         /// A strip/ribbon that follows a path, laid flat across its width, with an optional
         /// thickness that adds two side edges and a bottom face below it.
         /// </summary>
-        public static Mesh Strip(IList<Vector3> pts, float width, float thick, bool closed, float uvScale = 0.25f)
+        public static Mesh Strip(IList<Vector3> pts, float width, float thick, bool closed = false, float uvScale = 0.25f)
         {
             int n = pts.Count;
             int segs = closed ? n : n - 1;

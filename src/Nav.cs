@@ -6,7 +6,7 @@ using HarmonyLib;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.NPCs;
-using S2_CM.PrivonorCommon;
+using S2_CM.FybCommon;
 using UnityEngine;
 using UnityEngine.AI;
 

@@ -3,7 +3,7 @@ using S1API.GameTime;
 using S1API.Economy;
 using S1API.Products;
 using S1API.Properties.Interfaces;
-using S2_CM.PrivonorCommon;
+using S2_CM.FybCommon;
 using UnityEngine;
 
 namespace CopperMesaMod

@@ -5,7 +5,7 @@ using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.NPCs;
 using S1API.Entities;
 using S1API.GameTime;
-using S2_CM.PrivonorCommon;
+using S2_CM.FybCommon;
 using S1API.Economy;
 using S1API.Map;
 using S1API.Products;
@@ -220,7 +220,7 @@ namespace CopperMesaMod
             // The stamp is taken before the guest check, so a guest looks again once a second but
             // never flips _parked.
             _parkAt = Time.unscaledTime + 1f;
-            if (S2_CM.PrivonorCommon.FortifyApi.IsGuest)
+            if (S2_CM.FybCommon.FortifyApi.IsGuest)
             {
                 return; // the host owns the residents - don't fight their schedule or move anyone about on a client
             }

@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using HarmonyLib;
 using HoldTheFort;
-using S2_CM.PrivonorCommon;
+using S2_CM.FybCommon;
 using Il2CppScheduleOne.Persistence.Datas;
 using S1API.Map;
 using S2_CM.WoodKit;

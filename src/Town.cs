@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using UnityEngine;
-using S2_CM.PrivonorCommon;
+using S2_CM.FybCommon;
 using S2_CM.WoodKit;
 using S1API.GameTime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
