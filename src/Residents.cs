@@ -179,7 +179,7 @@ namespace CopperMesaMod
             if (p.Waist != null) av.WithAccessoryLayer(p.Waist, p.WaistCol);
         }
 
-        public static void Init() { }
+        public static void Init() { _parked = false; _parkAt = 0f; }   // a new save's people are rested again from its first frame
 
         /// <summary>Per frame, cheaply: refresh the list of residents, rest them while the town is off, keep them in town, and point their deals at the bus stop.</summary>
         public static void Update()
