@@ -45,9 +45,9 @@ static class Program
                 }
                 World.Frame();
             }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
+            catch (Exception e)
             {
-                Console.WriteLine("Couldn't read \"" + line.Trim() + "\" (" + e.Message + ").");
+                Console.WriteLine("Couldn't do \"" + line.Trim() + "\" (" + e.Message + ").");
             }
         }
     }

@@ -131,8 +131,6 @@ namespace UnityEngine.AI
         public int agentTypeID { get; set; }
         public float speed { get; set; } = 3.5f;
         public float baseOffset { get; set; }
-        public float stoppingDistance { get; set; }
-        public bool isStopped { get; set; }
         public bool hasPath { get; set; }
         public bool autoTraverseOffMeshLink { get; set; } = true;
         public Vector3 velocity { get; set; }
@@ -140,7 +138,6 @@ namespace UnityEngine.AI
         public bool isOnOffMeshLink { get; set; }
         public OffMeshLinkData currentOffMeshLinkData { get; set; }
         public Vector3 destination { get => _dest; set => SetDestination(value); }
-        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, _dest) : 0f;
 
         public bool SetDestination(Vector3 target)
         {
@@ -149,12 +146,6 @@ namespace UnityEngine.AI
             return true;
         }
         public void ResetPath() { hasPath = false; velocity = Vector3.zero; }
-        public bool Warp(Vector3 newPosition)
-        {
-            transform.position = newPosition;
-            ResetPath(); CompleteOffMeshLink();
-            return true;
-        }
         public void CompleteOffMeshLink() { isOnOffMeshLink = false; currentOffMeshLinkData = default; }
     }
 }

@@ -255,11 +255,7 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1);
         public static Color black => new(0, 0, 0);
-        public static Color red => new(1, 0, 0);
-        public static Color green => new(0, 1, 0);
-        public static Color blue => new(0, 0, 1);
         public static Color yellow => new(1, 0.92156863f, 0.015686275f);
-        public static Color gray => new(0.5f, 0.5f, 0.5f);
         public static Color clear => new(0, 0, 0, 0);
         public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
         public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
@@ -551,8 +547,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => parent_; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -627,7 +621,6 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> _down = new();
         public static bool GetKeyDown(KeyCode k) => _down.Contains(k);
-        public static bool GetKey(KeyCode k) => _down.Contains(k);
         /// <summary>Host hook: k is down for the coming frame.</summary>
         public static void Press(KeyCode k) => _down.Add(k);
         /// <summary>Host hook: the frame is over; pressed keys are up again.</summary>
@@ -694,12 +687,9 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => _props[n] = c;
         public Color GetColor(string n) => _props.TryGetValue(n, out var v) && v is Color c ? c : n == MainColor ? Color.white : Color.black;
         public void SetFloat(string n, float f) => _props[n] = f;
-        public float GetFloat(string n) => _props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public void SetTexture(string n, Texture t) => _props[n] = t;
         public Texture GetTexture(string n) => _props.TryGetValue(n, out var v) ? v as Texture : null;
         public void EnableKeyword(string k) => _keywords.Add(k);
-        public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
     }
 
     public class Texture : Object
@@ -735,7 +725,6 @@ namespace UnityEngine
             if (colors.Length != _pix.Length) throw new ArgumentException("SetPixels32: wrong number of pixels");
             for (int i = 0; i < _pix.Length; i++) _pix[i] = colors[i];
         }
-        public Il2CppStructArray<Color32> GetPixels32() => new Il2CppStructArray<Color32>((Color32[])_pix.Clone());
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -899,7 +888,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float farClipPlane { get; set; } = 1000f;
-        public float nearClipPlane { get; set; } = 0.3f;
         private static Camera _main;
         public static Camera main => _main != null ? _main : (_main = new GameObject("Main Camera").AddComponent<Camera>());
         /// <summary>Host hook: forget (and destroy) the main camera; the next Camera.main makes a new one.</summary>
@@ -1055,8 +1043,6 @@ namespace UnityEngine
     {
         private static string _queued, _armed;
         public static Color color { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static GUISkin skin { get; set; } = new();
         /// <summary>Host hook: this frame's drawn labels, boxes and buttons ("[label]"), in draw order.</summary>
