@@ -66,6 +66,20 @@ namespace CopperMesaMod.Tests
         }
 
         [Fact]
+        public void AfterAVisitThePanelSellsAtTheSignsPriceAndNeverOnCredit()
+        {
+            Play.Enter(cash: 1000f, bank: 20000f);
+            Play.RideOut();
+            Play.At(Place.DepartSign);
+            Play.Key(KeyCode.E);
+            OpenRealty();
+            Play.Click("Casa Roja  -  $24,000");
+            Assert.Contains("notification: Not enough money: Casa Roja costs $24,000.", World.Screen());
+            Assert.Equal((1000f, 20000f), (Money.GetCashBalance(), Money.GetOnlineBalance()));
+            Assert.False(Homes.Owned(0));
+        }
+
+        [Fact]
         public void ABoughtHomeIsKeptWithItsSaveOnly()
         {
             string save = Play.Enter(cash: 0f, bank: 60000f);
