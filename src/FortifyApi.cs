@@ -39,7 +39,7 @@ namespace S2_CM.FybCommon
         /// <summary>The same as Mat, glowing at <paramref name="emission"/>.</summary>
         public static Material Emissive(string name, Color colour, Color emission, float smooth)
         {
-            bool made = Mats.ContainsKey(name);
+            bool made = Mats.TryGetValue(name, out var had) && had != null;
             var m = Mat(name, colour, 0f, smooth);
             if (made) return m;
             m.EnableKeyword("_EMISSION");

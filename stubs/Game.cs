@@ -504,16 +504,7 @@ namespace Il2CppScheduleOne
             if (_inSave) Menu();
             var dir = Path.Combine(SavesRoot, name);
             if (!Directory.Exists(dir)) throw new DirectoryNotFoundException("no save called " + name + " in " + SavesRoot);
-            Unload();
-            Managers();
-            MakeLevel();
-            SaveManager.Restore(dir);
-            var lm = Singleton<LoadManager>.Instance;
-            lm.LoadedGameFolderPath = dir;
-            lm.IsGameLoaded = true;
-            _inSave = true;
-            Melons.SceneLoaded(1, "Main");
-            Melons.SceneInitialized(1, "Main");
+            ChangeScene(dir);
         }
 
         public static void Save()
@@ -522,16 +513,21 @@ namespace Il2CppScheduleOne
             Singleton<SaveManager>.Instance.Save();
         }
 
-        public static void Menu()
+        public static void Menu() => ChangeScene(null);
+
+        // Into the save in folder dir (scene "Main", the level made), or with no folder to the menu.
+        private static void ChangeScene(string dir)
         {
             Unload();
             Managers();
+            if (dir != null) { MakeLevel(); SaveManager.Restore(dir); }
             var lm = Singleton<LoadManager>.Instance;
-            lm.LoadedGameFolderPath = null;
-            lm.IsGameLoaded = false;
-            _inSave = false;
-            Melons.SceneLoaded(0, "Menu");
-            Melons.SceneInitialized(0, "Menu");
+            lm.LoadedGameFolderPath = dir;
+            lm.IsGameLoaded = _inSave = dir != null;
+            int index = dir != null ? 1 : 0;
+            string scene = dir != null ? "Main" : "Menu";
+            Melons.SceneLoaded(index, scene);
+            Melons.SceneInitialized(index, scene);
         }
 
         // A scene change: everything but the game's managers goes.
