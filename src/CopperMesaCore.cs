@@ -203,7 +203,7 @@ namespace CopperMesaMod
                     Place.Teleport(at, at + Vector3.forward);
                     Log.Msg("Copper Mesa dev: at spot " + (_devSpot - 1) + " " + Place.Fmt(at) + ".");
                 }
-                catch { Log.Msg("Copper Mesa dev: no spots yet (ride out first)."); }
+                catch { _devSpot = 0; Log.Msg("Copper Mesa dev: no spots yet (ride out first)."); }
             }
             if (FortifyApi.KeyDown(KeyCode.F10)) Hangouts.DevPress = true;
         }

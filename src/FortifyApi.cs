@@ -215,6 +215,6 @@ namespace S2_CM.FybCommon
         public static bool IsGuest => !IsHost;
 
         /// <summary>The game was started with --copper-mesa-dev.</summary>
-        public static bool DevKeys => Array.IndexOf(Environment.GetCommandLineArgs(), "--copper-mesa-dev") >= 0;
+        public static bool DevKeys { get; internal set; } = Array.IndexOf(Environment.GetCommandLineArgs(), "--copper-mesa-dev") >= 0;
     }
 }

@@ -23,6 +23,8 @@ namespace CopperMesaMod
             _next = 0f;
             _reportAt = -1f;
             _reports = 0;
+            _circlesSame = 0;
+            _circleCount = 0;
         }
 
         private static float _next;

@@ -20,14 +20,11 @@ namespace Schedule2.Game
             float width, float depth, Func<bool> owned, float height, bool business)
         {
             var list = PropertyManager.Properties;
-            // The dock set before a rebuild stays until SetDock sets it again.
             var old = PropertyManager.Find(id);
             var p = new Property
             {
                 PropertyCode = id, PropertyName = name, RootOf = root, OwnedOf = owned,
-                Centre = centre, Width = width, Depth = depth, Height = height, IsBusiness = business,
-                HasDock = old != null && old.HasDock,
-                DockPosition = old?.DockPosition ?? Vector3.zero, DockYaw = old?.DockYaw ?? 0f
+                Centre = centre, Width = width, Depth = depth, Height = height, IsBusiness = business
             };
             int at = old == null ? -1 : list.IndexOf(old);
             if (at >= 0) list[at] = p; else list.Add(p);

@@ -271,10 +271,7 @@ namespace Il2CppScheduleOne.Networking
 namespace Il2CppScheduleOne.Map
 {
     // A marker on the map.
-    public class POI : MonoBehaviour
-    {
-        public string MainText;
-    }
+    public class POI : MonoBehaviour { }
 }
 
 namespace Il2CppScheduleOne.Economy
@@ -300,7 +297,6 @@ namespace Il2CppScheduleOne.Economy
             var go = new GameObject("PotentialCustomerPoI");
             go.transform.SetParent(transform, false);
             _potentialCustomerPoI_k__BackingField = go.AddComponent<Map.POI>();
-            _potentialCustomerPoI_k__BackingField.MainText = "Potential customer: " + NPC.FirstName;
             UpdatePotentialCustomerPoI();
         }
 
@@ -331,14 +327,14 @@ namespace Il2CppScheduleOne.NPCs
     {
         public static Il2CppSystem.Collections.Generic.List<NPC> NPCRegistry = new Il2CppSystem.Collections.Generic.List<NPC>();
 
-        // Makes go a game NPC (agent, movement, relations, customer) and registers it.
-        internal static NPC Create(GameObject go, string id, string first, string last, string region)
+        // Makes go a game NPC (agent, movement, relations, a customer if asked) and registers it.
+        internal static NPC Create(GameObject go, string id, string first, string last, string region, bool customer)
         {
             var mv = go.AddComponent<NPCMovement>();
             mv._agent = go.AddComponent<NavMeshAgent>();
             var npc = go.AddComponent<NPC>();
             npc.ID = id; npc.FirstName = first; npc.LastName = last; npc.Region = region; npc.Movement = mv;
-            go.AddComponent<Customer>();
+            if (customer) go.AddComponent<Customer>();
             NPCRegistry.Add(npc);
             return npc;
         }
@@ -449,8 +445,8 @@ namespace Il2CppScheduleOne.NPCs
 
 namespace Il2CppScheduleOne.Property
 {
-    // The game's property list (added by helper H4 for the mod's PropKit): each place the player
-    // can own, by its code, with its footprint in its root's space, its owner check and its dock.
+    // The game's property list: each place the player can own, by its code, with its footprint in
+    // its root's space, its owner check and its dock.
     public sealed class Property
     {
         public string PropertyCode, PropertyName;
@@ -459,7 +455,6 @@ namespace Il2CppScheduleOne.Property
         public Vector3 Centre, DockPosition;
         public float Width, Depth, Height, DockYaw;
         public bool IsBusiness, HasDock;
-        public Transform Root => RootOf?.Invoke();
         // asked afresh every time; an owner check that fails counts as not owned
         public bool IsOwned { get { try { return OwnedOf != null && OwnedOf(); } catch { return false; } } }
     }
@@ -526,7 +521,6 @@ namespace Il2CppScheduleOne
             lm.IsGameLoaded = _inSave = dir != null;
             int index = dir != null ? 1 : 0;
             string scene = dir != null ? "Main" : "Menu";
-            Melons.SceneLoaded(index, scene);
             Melons.SceneInitialized(index, scene);
         }
 
@@ -537,6 +531,7 @@ namespace Il2CppScheduleOne
             foreach (var g in GameObject.Live) if (g.transform.parent == null && g != _managers) roots.Add(g);
             foreach (var g in roots) UnityEngine.Object.Destroy(g);
             NPCManager.NPCRegistry.Clear();
+            Il2CppScheduleOne.Property.PropertyManager.Properties.Clear();
             Player.Local = null;
             Camera.ResetMain();
         }
@@ -745,7 +740,7 @@ namespace Il2CppScheduleOne
             {
                 var go = new GameObject(first + " " + last);
                 go.transform.position = at;
-                var npc = NPCManager.Create(go, id, first, last, "Suburbs");
+                var npc = NPCManager.Create(go, id, first, last, "Suburbs", true);
                 var ring = new GameObject("RelationCircle_" + first);
                 ring.transform.SetParent(contacts.transform, false);
                 ring.AddComponent<Il2CppScheduleOne.UI.Relations.RelationCircle>().AssignedNPC = npc;

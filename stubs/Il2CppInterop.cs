@@ -5,14 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-namespace Il2CppInterop.Runtime
-{
-    public static class Il2CppType
-    {
-        public static Type Of<T>() => typeof(T);
-    }
-}
-
 namespace Il2CppInterop.Runtime.InteropTypes
 {
     public class Il2CppObjectBase

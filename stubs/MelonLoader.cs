@@ -15,22 +15,19 @@ namespace MelonLoader
         public string Name { get; }
         public string Version { get; }
         public string Author { get; }
-        public string DownloadLink { get; }
 
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
+        public MelonInfoAttribute(Type type, string name, string version, string author)
         {
-            SystemType = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink;
+            SystemType = type; Name = name; Version = version; Author = author;
         }
     }
 
     public abstract class MelonMod
     {
-        public MelonInfoAttribute Info { get; internal set; }
         public HarmonyLib.Harmony HarmonyInstance { get; internal set; }
         public MelonLogger.Instance LoggerInstance { get; internal set; }
 
         public virtual void OnInitializeMelon() { }
-        public virtual void OnSceneWasLoaded(int buildIndex, string sceneName) { }
         public virtual void OnSceneWasInitialized(int buildIndex, string sceneName) { }
         public virtual void OnUpdate() { }
         public virtual void OnLateUpdate() { }
@@ -101,7 +98,6 @@ namespace MelonLoader
             var info = asm.GetCustomAttribute<MelonInfoAttribute>()
                 ?? throw new InvalidOperationException(asm.GetName().Name + " has no MelonInfo attribute");
             var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
-            mod.Info = info;
             mod.HarmonyInstance = new HarmonyLib.Harmony(asm.GetName().Name);
             mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             Mods.Add(mod);
@@ -109,7 +105,6 @@ namespace MelonLoader
             Call(m => m.OnInitializeMelon(), mod);
         }
 
-        internal static void SceneLoaded(int index, string name) => Each(m => m.OnSceneWasLoaded(index, name));
         internal static void SceneInitialized(int index, string name) => Each(m => m.OnSceneWasInitialized(index, name));
         internal static void Update() => Each(m => m.OnUpdate());
         internal static void LateUpdate() => Each(m => m.OnLateUpdate());

@@ -133,7 +133,7 @@ namespace S1API.Entities
     }
 
     // A mod's own NPC: ConfigurePrefab fills the builder, Spawn makes the game NPC from it
-    // (registered, a customer, with a ring in the contacts app) and its day plan.
+    // (registered, a customer if given customer defaults, with a ring in the contacts app) and its day plan.
     public abstract class NPC
     {
         public GameObject gameObject { get; private set; }
@@ -150,7 +150,7 @@ namespace S1API.Entities
             ConfigurePrefab(b);
             var go = gameObject = new GameObject(b.FirstName + " " + b.LastName);
             go.transform.position = b.SpawnPosition;
-            var npc = NPCManager.Create(go, b.Id, b.FirstName, b.LastName, null);
+            var npc = NPCManager.Create(go, b.Id, b.FirstName, b.LastName, null, b.Customer != null);
             _ring = new GameObject("RelationCircle_" + b.FirstName);
             var rings = UnityEngine.Object.FindObjectsOfType<RelationCircle>(true);
             if (rings.Length > 0) _ring.transform.SetParent(rings[0].transform.parent, false);

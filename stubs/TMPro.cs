@@ -24,12 +24,9 @@ namespace Il2CppTMPro
         }
         private RectTransform _rect;
         public RectTransform rectTransform => _rect ??= new RectTransform();
-        // The text as last laid out: tags stripped, the size auto-sizing settled on.
-        public string parsedText { get; private set; } = "";
 
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
-            parsedText = System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]*>", "");
             if (enableAutoSizing) fontSize = Mathf.Clamp(fontSize, fontSizeMin, fontSizeMax);
         }
     }

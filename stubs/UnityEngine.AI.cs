@@ -42,9 +42,7 @@ namespace UnityEngine.AI
 
     public class NavMeshPath
     {
-        internal Vector3[] _corners = new Vector3[0];
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public Vector3[] corners => (Vector3[])_corners.Clone();
     }
 
     public class NavMeshData : Object
@@ -52,7 +50,6 @@ namespace UnityEngine.AI
         public int agentTypeID { get; }
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Bounds sourceBounds { get; internal set; }
         /// <summary>The sources of the last bake into this data.</summary>
         public List<NavMeshBuildSource> Sources { get; } = new();
         public NavMeshData() : this(0) { }
@@ -62,7 +59,6 @@ namespace UnityEngine.AI
     public struct NavMeshDataInstance
     {
         internal NavMeshData data;
-        public bool valid => data != null && NavMesh.Added.Contains(data);
         public void Remove() { if (data != null) NavMesh.Added.Remove(data); }
     }
 
@@ -95,7 +91,6 @@ namespace UnityEngine.AI
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
-            path._corners = new[] { sourcePosition, targetPosition };
             path.status = NavMeshPathStatus.PathComplete;
             return true;
         }
@@ -110,7 +105,6 @@ namespace UnityEngine.AI
         {
             data.Sources.Clear();
             for (int i = 0; i < sources.Count; i++) data.Sources.Add(sources[i]);
-            data.sourceBounds = localBounds;
             return new AsyncOperation(BakeFrames);
         }
     }
@@ -127,25 +121,13 @@ namespace UnityEngine.AI
 
     public class NavMeshAgent : Behaviour
     {
-        private Vector3 _dest;
         public int agentTypeID { get; set; }
-        public float speed { get; set; } = 3.5f;
         public float baseOffset { get; set; }
-        public bool hasPath { get; set; }
         public bool autoTraverseOffMeshLink { get; set; } = true;
-        public Vector3 velocity { get; set; }
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
         public bool isOnOffMeshLink { get; set; }
         public OffMeshLinkData currentOffMeshLinkData { get; set; }
-        public Vector3 destination { get => _dest; set => SetDestination(value); }
 
-        public bool SetDestination(Vector3 target)
-        {
-            if (!isOnNavMesh) return false;
-            _dest = target; hasPath = true;
-            return true;
-        }
-        public void ResetPath() { hasPath = false; velocity = Vector3.zero; }
         public void CompleteOffMeshLink() { isOnOffMeshLink = false; currentOffMeshLinkData = default; }
     }
 }

@@ -41,7 +41,6 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new(0, 0);
-        public static Vector2 one => new(1, 1);
         public float magnitude => MathF.Sqrt(x * x + y * y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
@@ -78,7 +77,6 @@ namespace UnityEngine
         public float magnitude => MathF.Sqrt(sqrMagnitude);
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
         public void Normalize() => this = normalized;
-        public static Vector3 Normalize(Vector3 v) => v.normalized;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
@@ -86,11 +84,6 @@ namespace UnityEngine
         public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-        public static Vector3 MoveTowards(Vector3 cur, Vector3 target, float maxDelta)
-        {
-            var d = target - cur; float m = d.magnitude;
-            return m <= maxDelta || m == 0f ? target : cur + d / m * maxDelta;
-        }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
@@ -255,8 +248,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1);
         public static Color black => new(0, 0, 0);
-        public static Color yellow => new(1, 0.92156863f, 0.015686275f);
-        public static Color clear => new(0, 0, 0, 0);
         public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
         public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
         public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
@@ -297,7 +288,6 @@ namespace UnityEngine
         public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 center => new(x + width / 2f, y + height / 2f);
-        public bool Contains(Vector2 p) => p.x >= x && p.x < xMax && p.y >= y && p.y < yMax;
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
@@ -308,7 +298,6 @@ namespace UnityEngine
         public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
-        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public void SetMinMax(Vector3 lo, Vector3 hi) { extents = (hi - lo) * 0.5f; center = lo + extents; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public override string ToString() => $"Center: {center}, Extents: {extents}";
@@ -374,8 +363,6 @@ namespace UnityEngine
         /// <summary>A copy with its own instance ID (shallow: shared references stay shared).</summary>
         internal Object CloneRaw() { var c = (Object)MemberwiseClone(); c._id = ++_nextId; c.NewPointer(); return c; }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             if (original is GameObject || original is Component)
@@ -394,13 +381,6 @@ namespace UnityEngine
                 return (T)map[original];
             }
             return original is Material m ? (T)(Object)new Material(m) { name = m.name + "(Clone)" } : (T)original.CloneRaw();
-        }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var c = Instantiate(original, null, true);
-            var t = (c as GameObject)?.transform ?? (c as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return c;
         }
 
         // Fields of the copied components that point into the copied tree are pointed at the copies, as Unity does.
@@ -601,7 +581,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
@@ -612,7 +591,7 @@ namespace UnityEngine
         public static void Advance(float dt)
         {
             unscaledDeltaTime = dt; unscaledTime += dt; realtimeSinceStartup += dt;
-            deltaTime = dt * timeScale; time += deltaTime;
+            deltaTime = dt * timeScale;
             frameCount++;
         }
     }
@@ -749,7 +728,6 @@ namespace UnityEngine
         public int vertexCount => _v.Count;
         public Bounds bounds { get; set; }
         public Il2CppStructArray<Vector3> vertices { get => new(_v.ToArray()); set => _v = Read(value); }
-        public Il2CppStructArray<Vector2> uv { get => new(_uv.ToArray()); set => _uv = Read(value); }
         public int subMeshCount
         {
             get => _sub.Count;
@@ -836,13 +814,11 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
         private Material[] _mats = new Material[0];
-        public bool enabled { get; set; } = true;
         public Il2CppReferenceArray<Material> sharedMaterials
         {
             get => new((Material[])_mats.Clone());
@@ -852,24 +828,6 @@ namespace UnityEngine
         {
             get => _mats.Length > 0 ? _mats[0] : null;
             set { if (_mats.Length == 0) _mats = new Material[1]; else _mats = (Material[])_mats.Clone(); _mats[0] = value; }
-        }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Bounds bounds
-        {
-            get
-            {
-                var m = GetComponent<MeshFilter>()?.sharedMesh;
-                if (m == null) return new Bounds(transform.position, Vector3.zero);
-                return WorldBox(transform, m.bounds.center, m.bounds.size);
-            }
-        }
-        // The world axis-aligned box around a local box.
-        internal static Bounds WorldBox(Transform t, Vector3 c, Vector3 size)
-        {
-            var w = t.localToWorldMatrix; var b = new Bounds(w.MultiplyPoint3x4(c), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                b.Encapsulate(w.MultiplyPoint3x4(c + Vector3.Scale(size * 0.5f, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))));
-            return b;
         }
     }
 
@@ -901,20 +859,17 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>();
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     public class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => Renderer.WorldBox(transform, center, size);
     }
 
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public override Bounds bounds => sharedMesh == null ? base.bounds : Renderer.WorldBox(transform, sharedMesh.bounds.center, sharedMesh.bounds.size);
     }
 
     public class Rigidbody : Component { }
@@ -1013,7 +968,6 @@ namespace UnityEngine
     public class GUIStyleState
     {
         public Color textColor = Color.white;
-        public Texture2D background;
     }
 
     public class GUIStyle
@@ -1028,7 +982,7 @@ namespace UnityEngine
         public GUIStyle(GUIStyle other)
         {
             fontSize = other.fontSize; alignment = other.alignment; fontStyle = other.fontStyle; wordWrap = other.wordWrap; richText = other.richText;
-            normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
+            normal = new GUIStyleState { textColor = other.normal.textColor };
         }
     }
 
@@ -1036,7 +990,6 @@ namespace UnityEngine
     {
         public GUIStyle label { get; set; } = new() { wordWrap = true, richText = true };
         public GUIStyle button { get; set; } = new() { alignment = TextAnchor.MiddleCenter };
-        public GUIStyle box { get; set; } = new() { alignment = TextAnchor.UpperCenter };
     }
 
     public static class GUI
@@ -1045,7 +998,7 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static GUISkin skin { get; set; } = new();
-        /// <summary>Host hook: this frame's drawn labels, boxes and buttons ("[label]"), in draw order.</summary>
+        /// <summary>Host hook: this frame's drawn labels and buttons ("[label]"), in draw order.</summary>
         public static readonly List<string> Drawn = new();
         /// <summary>Host hook: a new frame; clears Drawn and arms any click queued with Click.</summary>
         public static void BeginFrame() { Drawn.Clear(); _armed = _queued; _queued = null; }
@@ -1054,8 +1007,6 @@ namespace UnityEngine
 
         public static void Label(Rect r, string text) => Label(r, text, skin.label);
         public static void Label(Rect r, string text, GUIStyle style) { if (!string.IsNullOrEmpty(text)) Drawn.Add(text); }
-        public static void Box(Rect r, string text) => Box(r, text, skin.box);
-        public static void Box(Rect r, string text, GUIStyle style) { if (!string.IsNullOrEmpty(text)) Drawn.Add(text); }
         public static bool Button(Rect r, string text) => Button(r, text, skin.button);
         public static bool Button(Rect r, string text, GUIStyle style)
         {

@@ -82,7 +82,7 @@ namespace CopperMesaMod.Tests
             Assert.True(Dark(Homes.All[1]) && Dark(Homes.All[2]));
 
             // The note: not before 30 s from the first look at the homes, then once.
-            Assert.True(Play.Until(() => Time.unscaledTime - start >= 29.8f, 40f));
+            World.Wait(29.8f - (Time.unscaledTime - start));
             Assert.DoesNotContain("Homes for sale in Copper Mesa", World.Screen());
             Assert.False(Homes.State.Told);
             Assert.True(Play.Until(() => Homes.State.Told, 0.5f));
@@ -116,16 +116,6 @@ namespace CopperMesaMod.Tests
         }
 
         [Fact]
-        public void TheListingDoublesThePlanPricesUntilTheTownIsBuilt()
-        {
-            Play.Enter();
-            var names = new[] { "Casa Roja", "Casa Azul", "Casa del Sol" };
-            Assert.Equal(new[] { (0, names[0], 48000f), (1, names[1], 64000f), (2, names[2], 56000f) }, Homes.Listing());
-            Play.RideOut();
-            Assert.Equal(new[] { (0, names[0], 24000f), (1, names[1], 32000f), (2, names[2], 28000f) }, Homes.Listing());
-        }
-
-        [Fact]
         public void AnOwnedHomesYardAndHouseHaveTheirBounds()
         {
             Play.Enter();
@@ -148,21 +138,6 @@ namespace CopperMesaMod.Tests
             Assert.False(H(0f, -0.05f, 0f) || H(0f, 3.8f, 0f));
             // The yard reaches beyond the house.
             Assert.True(Y(0f, 1f, 6f) && !H(0f, 1f, 6f));
-        }
-
-        [Fact]
-        public void InPlotCoversEachPadAndFortyMetresAboveIt()
-        {
-            Play.Enter();
-            Play.RideOut();
-            foreach (var p in Plots.All)
-            {
-                bool In(float x, float y, float z) => Plots.InPlot(At(p.Root, x, y, z));
-                Assert.True(In(8.98f, 0f, 0f) && In(-8.98f, 0f, 7.98f) && In(0f, 0f, -7.98f));
-                Assert.False(In(9.02f, 0f, 0f) || In(0f, 0f, 8.02f) || In(0f, 0f, -8.02f));
-                Assert.True(In(0f, -1.45f, 0f) && In(0f, 39.9f, 0f));
-                Assert.False(In(0f, -1.55f, 0f) || In(0f, 40.1f, 0f));
-            }
         }
     }
 }

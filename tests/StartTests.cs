@@ -3,6 +3,7 @@ using HarmonyLib;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
+using S2_CM.FybCommon;
 using UnityEngine;
 using Xunit;
 
@@ -129,6 +130,28 @@ namespace CopperMesaMod.Tests
             foreach (var k in new[] { KeyCode.F5, KeyCode.F9, KeyCode.F10 }) Play.Key(k);
             Assert.Equal(at, Me);
             Assert.False(Hangouts.DevPress);
+        }
+
+        [Fact]
+        public void DevKeysTakeThePlayerToASignAndASpotAndPressUseThere()
+        {
+            FortifyApi.DevKeys = true;
+            try
+            {
+                Play.Enter();
+                Play.Key(KeyCode.F9);   // no spots before the ride out
+                Play.RideOut();
+                Play.Key(KeyCode.F5);
+                Assert.Contains(Homes.All, h => Place.FlatDist(Me, h.Sign) < 2.5f);
+                World.Hold("jug");
+                Play.Key(KeyCode.F9);
+                Assert.True(Vector3.Distance(Hangouts.DevSpot(0), Me) < 0.1f);
+                Play.Key(KeyCode.F10);
+                World.Frame();
+                var jug = (Il2CppScheduleOne.ItemFramework.WaterContainerInstance)PlayerSingleton<PlayerInventory>.Instance.equippedSlot.ItemInstance;
+                Assert.Equal(10f, jug.CurrentFillAmount);
+            }
+            finally { FortifyApi.DevKeys = false; }
         }
 
         [Fact]

@@ -117,6 +117,17 @@ namespace CopperMesaMod.Tests
             // Spot 1 fits and is pulled 4 m out along the shelter's right, still on the terrain.
             Assert.True(Vector3.Distance(Named("CopperMesa_BusStop").transform.position, new Vector3(157.5f, 4.1f, -112.5f)) < 0.01f);
 
+            // A flat road over spot 1, too low to block: only the road rule turns it down.
+            var road = new GameObject("Road_Patch");
+            road.transform.position = new Vector3(154f, 4.1f, -113f);
+            var deck = road.AddComponent<BoxCollider>();
+            deck.center = new Vector3(0f, 0.01f, 0f);
+            deck.size = new Vector3(12f, 0.02f, 11f);
+            log = Logged(Stop.Build);
+            Assert.Contains("spot 1.0 skipped (on Road_Patch)", log);
+            Assert.Contains("(spot 2, standing on Map/Terrain)", log);
+            Object.Destroy(road);
+
             // A solid wall over every candidate (tall enough that the ground probes start inside it
             // and pass through to the ground).
             var wall = new GameObject("Wall");

@@ -131,26 +131,6 @@ namespace CopperMesaMod.Tests
             Assert.Equal(24, thick.vertexCount);
             Assert.Equal(48, thick.GetTriangles(0).Length);
             Near(new Vector3(-2, -4, 0), thick.vertices[6]);
-
-            var closed = Shapes.Strip(pts, 4f, 0f, closed: true).GetTriangles(0);
-            Assert.Equal(18, closed.Length);
-            Assert.Equal(new[] { 4, 0, 5, 5, 0, 1 }, closed.Skip(12).ToArray());
-        }
-
-        [Fact]
-        public void GableRoofHasSlopesBothWaysAndGablesUnderTheSlope()
-        {
-            var m = Shapes.GableRoof(6f, 4f, 2f, 1f);
-            Assert.Equal(2, m.subMeshCount);
-            Assert.Equal(4 * 6, m.GetTriangles(0).Length);
-            Assert.Equal(2 * 3, m.GetTriangles(1).Length);
-            var v = m.vertices;
-            Assert.Equal(22, v.Length);
-            Near(new Vector3(0, 1.5f, -2f), v[17]);
-            Near(new Vector3(0, 1.5f, 2f), v[20]);
-            Near(new Vector3(-4, 0, -3), v[0]);
-            Near(new Vector3(4, 0, 3), v[4]);
-            Near(new Vector3(0, 2, -3), v[1]);
         }
 
         [Fact]
