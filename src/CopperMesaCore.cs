@@ -197,13 +197,14 @@ namespace CopperMesaMod
             {
                 try
                 {
+                    // Past the last spot (or with none) it starts again at 0.
                     Vector3 at;
-                    try { at = Hangouts.DevSpot(_devSpot++); }
-                    catch { _devSpot = 1; at = Hangouts.DevSpot(0); }
+                    try { at = Hangouts.DevSpot(_devSpot); }
+                    catch { _devSpot = 0; at = Hangouts.DevSpot(0); }
                     Place.Teleport(at, at + Vector3.forward);
-                    Log.Msg("Copper Mesa dev: at spot " + (_devSpot - 1) + " " + Place.Fmt(at) + ".");
+                    Log.Msg("Copper Mesa dev: at spot " + _devSpot++ + " " + Place.Fmt(at) + ".");
                 }
-                catch { _devSpot = 0; Log.Msg("Copper Mesa dev: no spots yet (ride out first)."); }
+                catch { Log.Msg("Copper Mesa dev: no spots yet (ride out first)."); }
             }
             if (FortifyApi.KeyDown(KeyCode.F10)) Hangouts.DevPress = true;
         }

@@ -20,13 +20,12 @@ namespace Schedule2.Game
             float width, float depth, Func<bool> owned, float height, bool business)
         {
             var list = PropertyManager.Properties;
-            var old = PropertyManager.Find(id);
             var p = new Property
             {
                 PropertyCode = id, PropertyName = name, RootOf = root, OwnedOf = owned,
                 Centre = centre, Width = width, Depth = depth, Height = height, IsBusiness = business
             };
-            int at = old == null ? -1 : list.IndexOf(old);
+            int at = list.FindIndex(x => x.PropertyCode == id);
             if (at >= 0) list[at] = p; else list.Add(p);
         }
 
