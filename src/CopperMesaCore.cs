@@ -167,12 +167,7 @@ namespace CopperMesaMod
             {
                 bool mine = Homes.Owned(i);
                 if (FortifyApi.UiButton(new Rect(px + 20, by, pw - 40, 40f), mine ? $"{name}  -  yours" : $"{name}  -  ${price:N0}", !mine, false, 17))
-                {
-                    // A built home goes through Homes.Buy, which leaves the money check to its caller, as the sign does.
-                    if (Homes.All.Count > 0 && S1API.Money.Money.GetOnlineBalance() + S1API.Money.Money.GetCashBalance() < price)
-                        FortifyApi.Notify("Not enough money", name + " costs $" + price.ToString("N0") + ".");
-                    else Homes.BuyIndex(i, name, price);
-                }
+                    Homes.BuyIndex(i, name, price);
                 by += 48f;
             }
             if (FortifyApi.UiButton(new Rect(px + 20, by, pw - 40, 36f), "Done", true, false, 17)) CloseRealty();

@@ -406,7 +406,7 @@ internal static class Homes
                 // i counts only forsale lots, so the listing stops at three.
                 if (l.Kind != "forsale") continue;
                 if (i >= Prices.Length) break;
-                r.Add((i, l.Name ?? "Home " + (i + 1), Prices[i] * 2f));
+                r.Add((i, l.Name ?? "Home " + (i + 1), Prices[i]));
                 i++;
             }
         }
@@ -415,15 +415,21 @@ internal static class Homes
     }
 
     /// <summary>
-    /// Buys a home by its listing index. If the lot is already built this is Buy(); otherwise the money is
-    /// taken, bank first then cash, and the home is marked as owned before it is built.
+    /// Buys a home by its listing index. If the lot is already built this is Buy() once savings and cash
+    /// cover the price; otherwise the money is taken, bank first then cash, and the home is marked as owned
+    /// before it is built.
     /// </summary>
     internal static void BuyIndex(int i, string name, float price)
     {
-        foreach (var h in All)
-            if (h.I == i) { Buy(h); return; }
         // An owned home is never charged again.
         if (Owned(i)) return;
+        foreach (var h in All)
+            if (h.I == i)
+            {
+                if (Bank + Cash < h.Price) S2_CM.FybCommon.FortifyApi.Notify("Not enough money", name + " costs $" + h.Price.ToString("N0") + ".");
+                else Buy(h);
+                return;
+            }
         float bank = Bank;
         try
         {
@@ -452,8 +458,8 @@ internal static class Homes
     /// </summary>
     internal static void Buy(Home h)
     {
-        // There is no balance check here. The sign prompt calls this only when bank plus cash
-        // cover the price.
+        // There is no balance check here. The sign prompt and BuyIndex call this only when bank
+        // plus cash cover the price.
         float bank = Bank, price = h.Price;
         try
         {

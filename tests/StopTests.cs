@@ -35,22 +35,22 @@ namespace CopperMesaMod.Tests
         [Fact]
         public void TheRealtyPanelSellsAHomeBeforeAVisitAndRefusesWhenShort()
         {
-            Play.Enter(cash: 20000f, bank: 30000f);
+            Play.Enter(cash: 20000f, bank: 10000f);
             OpenRealty();
             string panel = World.Screen();
             Assert.Contains("COPPER MESA REALTY", panel);
-            Assert.Contains("[Casa Roja  -  $48,000]", panel);
+            Assert.Contains("[Casa Roja  -  $24,000]", panel);
             Assert.False(PlayerSingleton<PlayerMovement>.Instance.canMove);
 
             Play.Click("Casa Roja");
             Assert.Equal(0f, Money.GetOnlineBalance());
-            Assert.Equal(2000f, Money.GetCashBalance());
+            Assert.Equal(6000f, Money.GetCashBalance());
             Assert.True(Homes.Owned(0));
             Assert.Contains("[Casa Roja  -  yours]", World.Screen());
 
             Play.Click("Casa Azul");
-            Assert.Contains("notification: Not enough money: Casa Azul costs $64,000.", World.Screen());
-            Assert.Equal(2000f, Money.GetCashBalance());
+            Assert.Contains("notification: Not enough money: Casa Azul costs $32,000.", World.Screen());
+            Assert.Equal(6000f, Money.GetCashBalance());
             Assert.False(Homes.Owned(1));
 
             Play.Key(KeyCode.Escape);
