@@ -125,10 +125,10 @@ namespace CopperMesaMod
                     if (_g.Kind == 0) _pos = (_pos + _speed * dt) % Lamps;
                     else if (_g.Kind == 2) _pos = UnityEngine.Mathf.PingPong(_t * _speed, 1f);
                     // The clock stops itself at 13 s, which is 3 s off and always pays nothing.
-                    if (_g.Kind == 1 && _t > 13f) { Finish1(); return; }
+                    if (_g.Kind == 1 && _t > 13f) { FinishClock(); return; }
                     if (Press())
                     {
-                        if (_g.Kind == 1) { Finish1(); return; }
+                        if (_g.Kind == 1) { FinishClock(); return; }
                         // The coast starts at the full current speed.
                         _phase = 2; _coast = 0; _speedLeft = _speed;
                     }
@@ -140,9 +140,9 @@ namespace CopperMesaMod
                         // It clearly slows on its way to a stop.
                         _speedLeft = Mathf.MoveTowards(_speedLeft, 0f, dt * (_speed / (1.1f + (float)Rnd.NextDouble() * 0.9f)));
                         _pos = (_pos + _speedLeft * dt) % Lamps;
-                        if (_speedLeft <= 0.01f) { Finish0(); return; }
+                        if (_speedLeft <= 0.01f) { FinishRing(); return; }
                     }
-                    else if (_coast > 1.2f) Finish2();
+                    else if (_coast > 1.2f) FinishClaw();
                     break;
             }
         }
@@ -160,8 +160,8 @@ namespace CopperMesaMod
         /// The lamp is the floor of the position. For example, _pos 12.7 is lamp 12, which pays
         /// $10.
         /// </summary>
-        private static void Finish0() { float w = Prize(Mathf.FloorToInt(_pos) % Lamps); Pay(w, w >= 40 ? "JACKPOT! $40" : w > 0 ? "You win $" + w.ToString("0") : "So close. Again?"); }
-        private static void Finish1()
+        private static void FinishRing() { float w = Prize(Mathf.FloorToInt(_pos) % Lamps); Pay(w, w >= 40 ? "JACKPOT! $40" : w > 0 ? "You win $" + w.ToString("0") : "So close. Again?"); }
+        private static void FinishClock()
         {
             float d = Mathf.Abs(_t - 10f);
             // The score depends on distance from 10.00: within 0.02 pays $50, within 0.06 pays
@@ -169,7 +169,7 @@ namespace CopperMesaMod
             float w = d <= 0.02f ? 50 : d <= 0.06f ? 15 : d <= 0.15f ? 5 : 0;
             Pay(w, _t.ToString("0.00") + " s.  " + (w >= 50 ? "PERFECT! $50" : w > 0 ? "You win $" + w.ToString("0") : "Not even close. Again?"));
         }
-        private static void Finish2()
+        private static void FinishClaw()
         {
             // The centre band is 0.38 to 0.62 of the sweep, after which a 55% roll decides the
             // grab.
@@ -177,7 +177,6 @@ namespace CopperMesaMod
             if (centre && Rnd.NextDouble() < 0.55)
             {
                 bool gave = false;
-                try { gave = false; } catch { }
                 _phase = 3; _result = gave ? "Got one! A plush bear for your collection." : "Got one, but your pockets are full. the attendant gives you $20 instead.";
                 if (!gave) { try { Money.ChangeCashBalance(20f); } catch { } }
                 _resultColor = new Color(0.5f, 1f, 0.5f);
