@@ -229,7 +229,7 @@ internal static class Town
     /// False if the model has none, so the caller falls back to the plan footprints.</summary>
     public static bool AddColliders(string name, Transform t)
     {
-        // False when there is no collider table, no entry for the model, or an empty list; Place1
+        // False when there is no collider table, no entry for the model, or an empty list; PlaceLot
         // then falls back to footprints for solid lots.
         if (_cols == null || !_cols.TryGetValue(name, out var list) || list.Count == 0) { return false; }
         foreach (var b in list)
@@ -300,10 +300,10 @@ internal static class Town
                     case "forsale": Homes.Build(homes, lot); break;
                     case "building" when lot.Model == "cm_saloon": Hangouts.Saloon(hangouts, lot); break;
                     case "building" when lot.Model == "cm_theater": Hangouts.Arcade(hangouts, lot); break;
-                    case "plant": Place1(plants, lot, solid: false); break;
-                    case "mesa":  Place1(far, lot, solid: false); break;
+                    case "plant": PlaceLot(plants, lot, solid: false); break;
+                    case "mesa":  PlaceLot(far, lot, solid: false); break;
                     case "lamp": Lamp(buildings, lot); break;
-                    default: Place1(buildings, lot, solid: true); break;
+                    default: PlaceLot(buildings, lot, solid: true); break;
                 }
             }
             catch (Exception ex) { CopperMesaCore.Log.Warning($"Copper Mesa: {lot.Model} at ({lot.X:0}, {lot.Z:0}) skipped ({ex.Message})."); }
@@ -316,11 +316,11 @@ internal static class Town
         try { Plots.Build(hangouts); }
         catch (Exception ex) { CopperMesaCore.Log.Warning("Copper Mesa: plots skipped (" + ex.Message + ")."); }
         // Static scenery is merged into one mesh per material.
-        foreach (var bc in new[] { plants, far, buildings })
+        foreach (var container in new[] { plants, far, buildings })
         {
             // A failed merge only logs and leaves that container's separate meshes in place.
-            try { Merge(bc); }
-            catch (Exception ex) { CopperMesaCore.Log.Msg($"Copper Mesa: {bc.name} not merged ({ex.Message})."); }
+            try { Merge(container); }
+            catch (Exception ex) { CopperMesaCore.Log.Msg($"Copper Mesa: {container.name} not merged ({ex.Message})."); }
             yield return null;
         }
         // TownStops.Build runs after the merges, so nothing it creates is merged.
@@ -345,7 +345,7 @@ internal static class Town
     /// <summary>
     /// A model, or (if it is missing) a plain placeholder shape. Models with baked
     /// colliders get them; solid lots without them get a collider per plan footprint.</summary>
-    private static void Place1(Transform parent, Lot lot, bool solid)
+    private static void PlaceLot(Transform parent, Lot lot, bool solid)
     {
         // Loaded models get their marker lights; placeholders have no markers, so they get none.
         GameObject go;
@@ -423,7 +423,7 @@ internal static class Town
             Shapes.Box(go.transform, new Vector3(0, 6f, 0.7f), new Vector3(0.1f, .1f, 1.4f), _metal, 0f, false, "Arm");
             Shapes.Box(go.transform, new Vector3(0, 5.92f, 1.3f), new Vector3(0.36f, .08f, .5f), _lens, 0f, false, "Lens");
         }
-        // The pose is set after the model or placeholder exists, exactly as in Place1.
+        // The pose is set after the model or placeholder exists, exactly as in PlaceLot.
         var t = go.transform;
         t.localPosition = lot.Local;
         t.localRotation = lot.Rot;
@@ -454,20 +454,20 @@ internal static class Town
             try
             {
                 // The prefix "CMLight_" is eight characters; the rest splits on underscores into
-                // r, g, b, range and the part held in type, which is parsed as the intensity.
+                // r, g, b, range and the intensity.
                 var p = n.Substring(8).Split('_');
                 // A name with fewer than five parts is ignored.
                 if (p.Length < 5) continue;
-                var type = p[4];
-                var dot = type.LastIndexOf('.');
-                // For example, "CMLight_1_0.8_0.5_10_2.001" gives a type part of "2.001"; its dot
-                // is followed by three characters, so it is cut to "2", and the intensity is 2.
-                if (dot > 0 && type.Length - dot - 1 == 3) type = type.Substring(0, dot);   // clip a duplicate suffix like .001
+                var intensityPart = p[4];
+                var dot = intensityPart.LastIndexOf('.');
+                // For example, "CMLight_1_0.8_0.5_10_2.001" gives an intensity part of "2.001"; its
+                // dot is followed by three characters, so it is cut to "2", and the intensity is 2.
+                if (dot > 0 && intensityPart.Length - dot - 1 == 3) intensityPart = intensityPart.Substring(0, dot);   // clip a duplicate suffix like .001
                 // Invariant culture makes "0.8" parse the same on every system locale.
                 var inv = System.Globalization.CultureInfo.InvariantCulture;
                 var col = new Color(float.Parse(p[0], inv), float.Parse(p[1], inv), float.Parse(p[2], inv));
                 var range = float.Parse(p[3], inv);
-                var intensity = float.Parse(type, inv);
+                var intensity = float.Parse(intensityPart, inv);
                 // The light is parented to the marker at its origin; its range is held to 2–16 and
                 // its intensity to 0.2–3, so 10 stays 10 and 40 becomes 16.
                 AddLight(tr, Vector3.zero, LightType.Point, Mathf.Clamp(range, 2f, 16f),
@@ -863,7 +863,7 @@ internal static class Town
     /// </summary>
     private sealed class Glow
     {
-        public Renderer R;
+        public Renderer Renderer;
         public Il2CppReferenceArray<Material> Day, Night;
     }
 
@@ -899,7 +899,7 @@ internal static class Town
                 }
                 night[i] = alt;
             }
-            if (night != null) Glows.Add(new Glow { R = r, Day = day, Night = night });
+            if (night != null) Glows.Add(new Glow { Renderer = r, Day = day, Night = night });
         }
     }
 
@@ -949,7 +949,7 @@ internal static class Town
         _nightKnown = true;
         _night = night;
         foreach (var g in Glows)
-            if (g.R != null) g.R.sharedMaterials = night ? g.Night : g.Day;
+            if (g.Renderer != null) g.Renderer.sharedMaterials = night ? g.Night : g.Day;
         foreach (var l in Lights)
             if (l != null) l.enabled = night;
     }
@@ -964,7 +964,6 @@ internal static class Town
         // kept apart.
         var byMat = new Dictionary<int, List<CombineInstance>>();
         var matOf = new Dictionary<int, Material>();
-        var vertsOf = new Dictionary<int, int>();
         var old = new List<GameObject>();
 
         // Each piece's transform is expressed relative to root, since the merged objects are
@@ -994,11 +993,8 @@ internal static class Town
                 {
                     list = byMat[key] = new List<CombineInstance>();
                     matOf[key] = mat;
-                    vertsOf[key] = 0;
                 }
                 list.Add(new CombineInstance { mesh = mesh, subMeshIndex = s, transform = m });
-                // vertsOf counts vertices per material but is not read in the shown code.
-                vertsOf[key] += mesh.vertexCount;
             }
             old.Add(mf.gameObject);
         }
