@@ -72,9 +72,9 @@ internal static class Homes
         foreach (var t in _pending)
         {
             // Skips a parent that Unity has destroyed.
-            if (t.T == null) continue;
-            var tmp = Text(t.T, t.S, t.L, t.Size, t.C);
-            if (t.H != null) { t.H.Text = tmp; SetSign(t.H); }
+            if (t.Parent == null) continue;
+            var tmp = Text(t.Parent, t.Text, t.Local, t.Size, t.Color);
+            if (t.Home != null) { t.Home.Text = tmp; SetSign(t.Home); }
         }
         // Cleared so a second activation doesn't make the texts twice.
         _pending.Clear();
@@ -83,17 +83,17 @@ internal static class Homes
     private static readonly List<PendingText> _pending = new();
     private struct PendingText
     {
-        public Home H;
-        public Transform T;
-        public string S;
-        public Vector3 L;
+        public Home Home;
+        public Transform Parent;
+        public string Text;
+        public Vector3 Local;
         public Vector2 Size;
-        public Color C;
+        public Color Color;
     }
 
     public sealed class Home
     {
-        public int I;
+        public int Index;
         public string Name;
         public float Price;
         public Transform Root;
@@ -101,7 +101,7 @@ internal static class Homes
         public float W;
         public float D;
         public float Front;
-        public float Wh;
+        public float WallHeight;
         public float BaseY;
         public Il2CppTMPro.TextMeshPro Text;
         public Vector3 Sign;
@@ -124,8 +124,8 @@ internal static class Homes
         foreach (var h in All)
         {
             // These ids must match the ones Apply adds, or the areas outlive the houses.
-            S2_CM.FybCommon.FortifyApi.RemoveBuildArea("coppermesa_home_" + h.I);
-            S2_CM.FybCommon.FortifyApi.RemoveShelter("coppermesa_home_" + h.I);
+            S2_CM.FybCommon.FortifyApi.RemoveBuildArea("coppermesa_home_" + h.Index);
+            S2_CM.FybCommon.FortifyApi.RemoveShelter("coppermesa_home_" + h.Index);
         }
         All.Clear();
         Hint = null;
@@ -147,8 +147,8 @@ internal static class Homes
         if (!on)
             foreach (var h in All)
             {
-                S2_CM.FybCommon.FortifyApi.RemoveBuildArea("coppermesa_home_" + h.I);
-                S2_CM.FybCommon.FortifyApi.RemoveShelter("coppermesa_home_" + h.I);
+                S2_CM.FybCommon.FortifyApi.RemoveBuildArea("coppermesa_home_" + h.Index);
+                S2_CM.FybCommon.FortifyApi.RemoveShelter("coppermesa_home_" + h.Index);
             }
         _nightKnown = false;
     }
@@ -185,20 +185,19 @@ internal static class Homes
         // Only as many houses as there are prices.
         if (i >= Prices.Length) return;
         float w = 10f, d = 8.5f;
-        var h = new Home { I = i, Name = lot.Name ?? "Home " + (i + 1), Price = Prices[i], W = w, D = d, Front = lot.Yard, Wh = 3.4f, BaseY = 0.35f };
+        var h = new Home { Index = i, Name = lot.Name ?? "Home " + (i + 1), Price = Prices[i], W = w, D = d, Front = lot.Yard, WallHeight = 3.4f, BaseY = 0.35f };
         var root = Shapes.Obj(parent, "Home_" + h.Name.Replace(" ", "")).transform;
         root.localPosition = lot.Local; root.localRotation = lot.Rot; h.Root = root;
-        var rh = h;
         // The footprint is inset 0.35 on each side: 9.3 by 7.8, 3.3 high, raised just above the
         // floor slab. Ownership is asked again on each call.
-        Schedule2.Game.PropKit.Register("cm_home" + i, "Copper Mesa - " + rh.Name,
-            () => rh.Root, new Vector3(0f, rh.BaseY + 0.02f, 0f), w - 0.7f, d - 0.7f,
-            () => Owned(rh.I), rh.Wh - 0.1f, false);
+        Schedule2.Game.PropKit.Register("cm_home" + i, "Copper Mesa - " + h.Name,
+            () => h.Root, new Vector3(0f, h.BaseY + 0.02f, 0f), w - 0.7f, d - 0.7f,
+            () => Owned(h.Index), h.WallHeight - 0.1f, false);
         // With w = 10 and d = 8.5 this is x -4.2, z 4.25 + Front / 2, halfway into the yard.
         Schedule2.Game.PropKit.SetDock("cm_home" + i, new Vector3(-w * 0.42f, 0.05f, d * 0.5f + h.Front * 0.5f), 0f);
         Hangouts.Tap(root, new Vector3(w * 0.5f + 0.1f, 0.95f, d * 0.2f), 90f);
 
-        float Wh = h.Wh, fd = h.BaseY, slab = 0.3f, fz = d * 0.5f;
+        float Wh = h.WallHeight, fd = h.BaseY, slab = 0.3f, fz = d * 0.5f;
         Shapes.Box(root, new Vector3(0f, fd * 0.5f, 0f), new Vector3(w + 0.3f, fd, d + 0.3f), _roof, 0f, true, "Foundation");
         Shapes.Box(root, new Vector3(0f, fd + 0.01f, 0f), new Vector3(w - slab * 2f, 0.02f, d - slab * 2f), _floor, 0f, false, "Tiles");
         Shapes.Box(root, new Vector3(0f, fd + 0.025f, -d * 0.05f), new Vector3(w * 0.4f, 0.012f, d * 0.38f), _rug, 0f, false, "Rug");
@@ -280,9 +279,9 @@ internal static class Homes
         // teleport both use it.
         h.Sign = root.TransformPoint(signAt + new Vector3(0.68f, 1.2f, 0f));
         // The texts are queued and made when the town becomes active.
-        _pending.Add(new PendingText { H = h, T = signP, S = "", L = signAt + new Vector3(0.68f, 1.24f, 0.04f), Size = new Vector2(0.98f, 0.50f), C = new Color(0.12f, 0.12f, 0.14f) });
-        _pending.Add(new PendingText { T = signP, S = "COPPER MESA REALTY", L = signAt + new Vector3(0.68f, 1.56f, 0.045f), Size = new Vector2(1.0f, 0.12f), C = Color.white });
-        _pending.Add(new PendingText { T = signP, S = "WALK IN  -  MOVE IN", L = signAt + new Vector3(0.68f, 0.76f, 0.03f), Size = new Vector2(0.72f, 0.12f), C = new Color(0.55f, 0.27f, 0.10f) });
+        _pending.Add(new PendingText { Home = h, Parent = signP, Text = "", Local = signAt + new Vector3(0.68f, 1.24f, 0.04f), Size = new Vector2(0.98f, 0.50f), Color = new Color(0.12f, 0.12f, 0.14f) });
+        _pending.Add(new PendingText { Parent = signP, Text = "COPPER MESA REALTY", Local = signAt + new Vector3(0.68f, 1.56f, 0.045f), Size = new Vector2(1.0f, 0.12f), Color = Color.white });
+        _pending.Add(new PendingText { Parent = signP, Text = "WALK IN  -  MOVE IN", Local = signAt + new Vector3(0.68f, 0.76f, 0.03f), Size = new Vector2(0.72f, 0.12f), Color = new Color(0.55f, 0.27f, 0.10f) });
         All.Add(h);
         SetSign(h);
     }
@@ -339,7 +338,7 @@ internal static class Homes
         try
         {
             // Before Load every sign shows for sale, whatever ownership says.
-            bool mine = _ready && Owned(h.I);
+            bool mine = _ready && Owned(h.Index);
             // The board disappears once the house is yours.
             h.SignShown = mine ? 0 : 1;
             // The texts are children of this object, so hiding it hides them too.
@@ -360,7 +359,7 @@ internal static class Homes
         // -1.5 to 7.75. It covers the house and the ground behind it.
         return Mathf.Abs(l.x) <= h.W * 0.5f + 1.4f
             && l.z >= -h.D * 0.5f - 2.5f && l.z <= h.D * 0.5f + h.Front
-            && l.y > -1.5f && l.y < h.BaseY + h.Wh + 4f;
+            && l.y > -1.5f && l.y < h.BaseY + h.WallHeight + 4f;
     }
 
     private static bool InHouse(Home h, Vector3 p)
@@ -370,7 +369,7 @@ internal static class Homes
         // The inside is inset 0.15 from the outer walls and runs from ground level to the ceiling,
         // 3.75.
         return Mathf.Abs(l.x) < h.W * 0.5f - 0.15f && Mathf.Abs(l.z) < h.D * 0.5f - 0.15f
-            && l.y > 0f && l.y < h.BaseY + h.Wh;
+            && l.y > 0f && l.y < h.BaseY + h.WallHeight;
     }
 
     private static void Apply(Home h)
@@ -378,12 +377,11 @@ internal static class Homes
         // Set first so Update calls this only once per reset, owned or not.
         h.Applied = true;
         SetSign(h);
-        string area = "coppermesa_home_" + h.I;
-        if (!Owned(h.I)) { S2_CM.FybCommon.FortifyApi.RemoveBuildArea(area); S2_CM.FybCommon.FortifyApi.RemoveShelter(area); return; }
+        string area = "coppermesa_home_" + h.Index;
+        if (!Owned(h.Index)) { S2_CM.FybCommon.FortifyApi.RemoveBuildArea(area); S2_CM.FybCommon.FortifyApi.RemoveShelter(area); return; }
         // The yard is where you build, and the inside is sheltered from the weather.
-        var rh = h;
-        S2_CM.FybCommon.FortifyApi.AddBuildArea(area, p => InYard(rh, p), h.Root);
-        S2_CM.FybCommon.FortifyApi.AddShelter(area, p => InHouse(rh, p));
+        S2_CM.FybCommon.FortifyApi.AddBuildArea(area, p => InYard(h, p), h.Root);
+        S2_CM.FybCommon.FortifyApi.AddShelter(area, p => InHouse(h, p));
         // Forces the next 2 s check to redo the lights, so a house bought at night lights up
         // without waiting for day to turn to night.
         _nightKnown = false;
@@ -396,7 +394,7 @@ internal static class Homes
     internal static List<(int, string, float)> Listing()
     {
         var r = new List<(int, string, float)>();
-        if (All.Count > 0) { foreach (var h in All) r.Add((h.I, h.Name, h.Price)); return r; }
+        if (All.Count > 0) { foreach (var h in All) r.Add((h.Index, h.Name, h.Price)); return r; }
         try
         {
             Town.LoadPlan();
@@ -424,7 +422,7 @@ internal static class Homes
         // An owned home is never charged again.
         if (Owned(i)) return;
         foreach (var h in All)
-            if (h.I == i)
+            if (h.Index == i)
             {
                 if (Bank + Cash < h.Price) S2_CM.FybCommon.FortifyApi.Notify("Not enough money", name + " costs $" + h.Price.ToString("N0") + ".");
                 else Buy(h);
@@ -472,7 +470,7 @@ internal static class Homes
         }
         catch (Exception e) { CopperMesaCore.Log.Warning("Copper Mesa: the payment didn't go through (" + e.Message + ")."); return; }
         // Owned first, so Apply adds the build area and shelter at once.
-        if (!State.Owned.Contains(h.I)) State.Owned.Add(h.I);
+        if (!State.Owned.Contains(h.Index)) State.Owned.Add(h.Index);
         Apply(h);
         S2_CM.FybCommon.FortifyApi.Notify(h.Name + " is yours", S2_CM.FybCommon.FortifyApi.Linked
             ? "The front door opens as you walk up. Furnish it with Fortify Your Base items, inside and out in the yard."
@@ -490,7 +488,7 @@ internal static class Homes
         // Stands 1 m past the yard's front edge, in line with the sign board, looking at the
         // house.
         Place.Teleport(h.Root.TransformPoint(new Vector3(h.W * 0.3f + 0.68f, 0.2f, h.D * 0.5f + h.Front + 1f)), h.Root.position);
-        CopperMesaCore.Log.Msg($"Copper Mesa dev: at {h.Name}'s sign {Place.Fmt(h.Sign)} (owned {Owned(h.I)}).");
+        CopperMesaCore.Log.Msg($"Copper Mesa dev: at {h.Name}'s sign {Place.Fmt(h.Sign)} (owned {Owned(h.Index)}).");
     }
 
     public static void Update()
@@ -507,7 +505,7 @@ internal static class Homes
             _signCheckAt = Time.unscaledTime + 1.5f;
             // Catches ownership that changed outside Buy, such as after Load or BuyIndex, within
             // 1.5 seconds.
-            foreach (var h in All) if (h.SignShown != (Owned(h.I) ? 0 : 1)) SetSign(h);
+            foreach (var h in All) if (h.SignShown != (Owned(h.Index) ? 0 : 1)) SetSign(h);
         }
 
         bool guest = S2_CM.FybCommon.FortifyApi.IsGuest;
@@ -517,7 +515,7 @@ internal static class Homes
         {
             if (h.Root == null) continue;
             if (!h.Applied) Apply(h);
-            bool mine = Owned(h.I);
+            bool mine = Owned(h.Index);
             // Distance is measured to the board's centre, so the prompt shows within 3 m.
             if (Vector3.Distance(p, h.Sign) < 3f)
             {
@@ -569,7 +567,7 @@ internal static class Homes
         // Owned houses lit at night; everything else, or daytime, back to the plain fittings.
         foreach (var h in All)
         {
-            bool lit = night && Owned(h.I);
+            bool lit = night && Owned(h.Index);
             foreach (var r in h.Lit)
             {
                 if (r == null) continue;

@@ -29,7 +29,7 @@ namespace CopperMesaMod
         public static readonly List<Plot> All = new List<Plot>();
         internal sealed class Plot
         {
-            public int I;
+            public int Index;
             public string Name;
             public float Price;
             public Transform Root;
@@ -84,7 +84,7 @@ namespace CopperMesaMod
         {
             foreach (var p in All)
             {
-                try { FortifyApi.RemoveBuildArea("coppermesa_plot_" + p.I); }
+                try { FortifyApi.RemoveBuildArea("coppermesa_plot_" + p.Index); }
                 catch { }
             }
             All.Clear();
@@ -110,7 +110,7 @@ namespace CopperMesaMod
                 root.localPosition = new Vector3(x, 0f, z);
                 root.localRotation = Quaternion.Euler(0f, rot, 0f);
 
-                var p = new Plot { I = i, Name = name, Price = price, Root = root };
+                var p = new Plot { Index = i, Name = name, Price = price, Root = root };
                 Shapes.Box(root, new Vector3(0, 0.06f, 0), new Vector3(W, 0.12f, D), _dirt, 0f, true, "Pad");
                 foreach (float sx in new[] { -1f, 1f })
                     foreach (float sz in new[] { -1f, 1f })
@@ -135,9 +135,8 @@ namespace CopperMesaMod
                 Hangouts.Tap(root, new Vector3(-8.4f, 0.9f, -7.33f), 0f);
 
                 // register the plot as a property, usable once it is owned
-                var closuIdx = p;
-                PropKit.Register("cm_plot" + i, "Copper Mesa - " + name, () => closuIdx.Root,
-                    new Vector3(0, 0.13f, 0), 17.3f, 15.3f, () => Owned(closuIdx.I), 12f, false);
+                PropKit.Register("cm_plot" + i, "Copper Mesa - " + name, () => p.Root,
+                    new Vector3(0, 0.13f, 0), 17.3f, 15.3f, () => Owned(p.Index), 12f, false);
                 PropKit.SetDock("cm_plot" + i, new Vector3(-5.4f, 0.13f, 6f), 0f);
                 All.Add(p);
             }
@@ -175,16 +174,15 @@ namespace CopperMesaMod
         {
             // Set before the call, so a failed add or remove isn't retried every frame.
             p.Applied = true;
-            var closure = p;
             try
             {
-                if (Owned(p.I))
+                if (Owned(p.Index))
                 {
-                    FortifyApi.AddBuildArea("coppermesa_plot_" + p.I,
-                        v => { var l = closure.Root.InverseTransformPoint(v); return Mathf.Abs(l.x) <= W * 0.5f && Mathf.Abs(l.z) <= D * 0.5f; },
+                    FortifyApi.AddBuildArea("coppermesa_plot_" + p.Index,
+                        v => { var l = p.Root.InverseTransformPoint(v); return Mathf.Abs(l.x) <= W * 0.5f && Mathf.Abs(l.z) <= D * 0.5f; },
                         p.Root);
                 }
-                else FortifyApi.RemoveBuildArea("coppermesa_plot_" + p.I);
+                else FortifyApi.RemoveBuildArea("coppermesa_plot_" + p.Index);
             }
             catch { }
         }
@@ -202,14 +200,14 @@ namespace CopperMesaMod
                 if (p.Root == null) continue;
                 // the for-sale sign is hidden once you own the plot
                 if (!p.Applied) Apply(p);
-                bool own = Owned(p.I);
+                bool own = Owned(p.Index);
                 // SetActive is called only when the sign's state differs from ownership, not every
                 // frame.
                 if (p.SignRoot != null && p.SignRoot.activeSelf == own) p.SignRoot.SetActive(!own);
                 // The first plot in the list with its sign within 3 m gives the hint, and the loop
                 // stops there.
                 if (Vector3.Distance(pp, p.Sign) > 3f) continue;
-                if (Owned(p.I)) { Hint = p.Name + ": your plot. Build on it with House Builder."; return; }
+                if (Owned(p.Index)) { Hint = p.Name + ": your plot. Build on it with House Builder."; return; }
                 if (FortifyApi.IsGuest) { Hint = p.Name + ": $" + p.Price.ToString("N0") + ". The host can buy it."; return; }
                 float funds = Bank + Cash;
                 Hint = funds >= p.Price ? "[" + FortifyApi.UseKey + "] Buy " + p.Name + " ($" + p.Price.ToString("N0") + "), then build on it with House Builder"
@@ -239,7 +237,7 @@ namespace CopperMesaMod
             catch (Exception e) { CopperMesaCore.Log.Warning("Copper Mesa: the payment didn't go through (" + e.Message + ")."); return; }
 
             // Guards against a duplicate id if the plot is bought twice.
-            if (!Homes.State.Plots.Contains(p.I)) Homes.State.Plots.Add(p.I);
+            if (!Homes.State.Plots.Contains(p.Index)) Homes.State.Plots.Add(p.Index);
             // Clearing Applied makes the next Update add the build area now that the plot is
             // owned.
             p.Applied = false; // re-apply this plot's build area on the next update
@@ -261,8 +259,8 @@ namespace CopperMesaMod
                 {
                     Type type = FindType(t);
                     if (type == null) continue;
-                    var m1 = AccessTools.Method(type, "Aim");
-                    if (m1 != null) h.Patch(m1, null, new HarmonyMethod(typeof(Plots), "AimPost"), null, null);
+                    var aim = AccessTools.Method(type, "Aim");
+                    if (aim != null) h.Patch(aim, null, new HarmonyMethod(typeof(Plots), "AimPost"), null, null);
                 }
                 catch (Exception e) { CopperMesaCore.Log.Msg("Copper Mesa: " + t + " plot gate skipped (" + e.Message + ")."); }
             }
@@ -276,7 +274,7 @@ namespace CopperMesaMod
                 // on any exception the original result stands.
                 if (!__result) return;
                 var pl = PlotAt(pos);
-                if (pl != null && !Owned(pl.I)) { __result = false; problem = "Buy " + pl.Name + " first ($" + pl.Price.ToString("N0") + ", sign at the front of the plot)."; }
+                if (pl != null && !Owned(pl.Index)) { __result = false; problem = "Buy " + pl.Name + " first ($" + pl.Price.ToString("N0") + ", sign at the front of the plot)."; }
             }
             catch { }
         }
@@ -284,7 +282,7 @@ namespace CopperMesaMod
         internal static string Dev()
         {
             var sb = new StringBuilder();
-            foreach (var p in All) sb.Append(p.Name + " owned " + Owned(p.I) + " sign " + p.Sign.ToString("F1") + " | ");
+            foreach (var p in All) sb.Append(p.Name + " owned " + Owned(p.Index) + " sign " + p.Sign.ToString("F1") + " | ");
             return sb.ToString();
         }
     }
