@@ -160,13 +160,13 @@ namespace CopperMesaMod
             { int b = v.Count; v.Add(a); v.Add(p); v.Add(q); v.Add(r); t.Add(b); t.Add(b + 1); t.Add(b + 2); t.Add(b); t.Add(b + 2); t.Add(b + 3); }
             var slopes = new List<int>(); var ends = new List<int>();
             var ridge = new Vector3(0f, rise, -hd); var ridge2 = new Vector3(0f, rise, hd);
-            var bl = new Vector3(-hw, 0f, -hd); var bt = new Vector3(-hw, 0f, hd);
+            var bl = new Vector3(-hw, 0f, -hd); var bl2 = new Vector3(-hw, 0f, hd);
             var br = new Vector3(hw, 0f, -hd); var br2 = new Vector3(hw, 0f, hd);
-            Quad(bl, ridge, ridge2, bt, slopes);      // left slope
+            Quad(bl, ridge, ridge2, bl2, slopes);     // left slope
             Quad(br2, ridge2, ridge, br, slopes);     // right slope
             // Each slope is added a second time with reversed winding so it shows from below as
             // well as above.
-            Quad(bt, ridge2, ridge, bl, slopes);      // left slope, other side
+            Quad(bl2, ridge2, ridge, bl, slopes);     // left slope, other side
             Quad(br, ridge, ridge2, br2, slopes);     // right slope, other side
             // end gables are single triangles
             int eb = v.Count;
@@ -211,14 +211,14 @@ namespace CopperMesaMod
 
             // invisible walls around the whole area, tall enough that a player on high
             // ground still stops at the edge.
-            float h = 60f, t = 4f, len = 1280f + t * 2f;
+            float h = 60f, t = 4f, len = Place.WallHalf * 2f + t * 2f;
             // Walls sit outside ±640 by half their thickness so their inner faces lie on the
             // boundary; len 1288 spans the perpendicular walls' outer faces so corners close. Each
             // runs from y=-1 to 59.
-            Box("WallN", new Vector3(0f, h * 0.5f - 1f, 640f + t * 0.5f), new Vector3(len, h, t));
-            Box("WallS", new Vector3(0f, h * 0.5f - 1f, -640f - t * 0.5f), new Vector3(len, h, t));
-            Box("WallE", new Vector3(640f + t * 0.5f, h * 0.5f - 1f, 0f), new Vector3(t, h, len));
-            Box("WallW", new Vector3(-640f - t * 0.5f, h * 0.5f - 1f, 0f), new Vector3(t, h, len));
+            Box("WallN", new Vector3(0f, h * 0.5f - 1f, Place.WallHalf + t * 0.5f), new Vector3(len, h, t));
+            Box("WallS", new Vector3(0f, h * 0.5f - 1f, -Place.WallHalf - t * 0.5f), new Vector3(len, h, t));
+            Box("WallE", new Vector3(Place.WallHalf + t * 0.5f, h * 0.5f - 1f, 0f), new Vector3(t, h, len));
+            Box("WallW", new Vector3(-Place.WallHalf - t * 0.5f, h * 0.5f - 1f, 0f), new Vector3(t, h, len));
 
             CopperMesaCore.Log.Msg($"Copper Mesa: the ground out at {Place.Fmt(Place.Origin)} is ready (nothing else is built until someone rides out).");
         }

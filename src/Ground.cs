@@ -26,9 +26,10 @@ static class Ground
 
     public static void Build(Transform root)
     {
+        const int Segs = 160;
         // Vertex 0 is the center; ring r (from 1) starts at 1 + (r - 1) * 160. The angle wraps
         // both ways, so Idx(1, 160) is Idx(1, 0) and the seam closes.
-        int Idx(int r, int a) { return 1 + (r - 1) * 160 + ((a % 160) + 160) % 160; }
+        int Idx(int r, int a) { return 1 + (r - 1) * Segs + ((a % Segs) + Segs) % Segs; }
 
 
         // Radii: dense near the center, then coarser bands out to the edge.
@@ -47,15 +48,13 @@ static class Ground
         var vs = new System.Collections.Generic.List<Vector3>();
         var us = new System.Collections.Generic.List<Vector2>();
         var tris = new System.Collections.Generic.List<int>();
-        var radi = radii;
-        const int Segs = 160;
         vs.Add(new Vector3(0, 0f, 0)); // center cap
         us.Add(Vector2.zero);
 
         // Starts at 1 because the zero radius is served by the single center vertex.
-        for (int ri = 1; ri < radi.Count; ri++)
+        for (int ri = 1; ri < radii.Count; ri++)
         {
-            float r = radi[ri];
+            float r = radii[ri];
             for (int a = 0; a < Segs; a++)
             {
                 float ang = a / (float)Segs * Mathf.PI * 2;
@@ -83,7 +82,7 @@ static class Ground
             tris.Add(0); tris.Add(Idx(1, k + 1)); tris.Add(Idx(1, k));
         }
         // Stops one short because each ring is paired with the next.
-        for (int ri = 1; ri < radi.Count - 1; ri++)
+        for (int ri = 1; ri < radii.Count - 1; ri++)
         {
             for (int a = 0; a < Segs; a++)
             {
@@ -92,7 +91,7 @@ static class Ground
                 tris.Add(q); tris.Add(q2); tris.Add(p2);
             }
         }
-        Mesh m = Shapes.Make(vs, us, new System.Collections.Generic.List<int>[] { tris });
+        Mesh m = Shapes.Make(vs, us, tris);
         m.name = "CopperMesaDesert";
         Shapes.MeshObj(root, "Desert", m, new[] { Mat() }, false);
     }

@@ -155,7 +155,7 @@ internal static class Hangouts
         float bbz = -d + 0.6f;
         Shapes.Box(bld, new Vector3(0, 1.3f, bbz), new Vector3(9f, 2f, 0.5f), _woodDark, 0f, true, "BackBar");
         Shapes.Box(bld, new Vector3(0, 2.75f, bbz + 0.02f), new Vector3(6f, 1.1f, 0.05f), _glass, 0f, false, "Mirror");
-        var liver = new[] {
+        var bottleColors = new[] {
             new Color(0.35f, 0.18f, 0.06f), new Color(0.15f, 0.40f, 0.15f), new Color(0.85f, 0.70f, 0.35f),
             new Color(0.70f, 0.75f, 0.80f), new Color(0.50f, 0.10f, 0.10f) };
         for (int tier = 0; tier < 2; tier++)
@@ -165,7 +165,7 @@ internal static class Hangouts
                 float x = -4.1f + j * 0.63f;
                 // Shifting the colour index by tier means no bottle has the same colour as the one
                 // directly above or below it.
-                var m = Shapes.M("cm_hang_bottle" + ((j + tier) % liver.Length), liver[(j + tier) % liver.Length], 0.8f, 0f);
+                var m = Shapes.M("cm_hang_bottle" + ((j + tier) % bottleColors.Length), bottleColors[(j + tier) % bottleColors.Length], 0.8f, 0f);
                 Shapes.Cyl(bld, new Vector3(x, 1.5f + tier * 0.62f + 0.17f, bbz + 0.32f), 0.05f, 0.34f, m, false, "Bottle");
             }
             Shapes.Box(bld, new Vector3(0, 1.5f + tier * 0.62f - 0.02f, bbz + 0.32f), new Vector3(9f, 0.04f, 0.25f), _wood, 0f, false, "Shelf");
@@ -374,24 +374,21 @@ internal static class Hangouts
         }
         else if (best.Kind == "tap")
         {
-            var held0 = Held();
-            if (held0 == null) { Hint = "Water tap: hold a watering can or a water jug to fill it."; return; }
+            var held = Held();
+            if (held == null) { Hint = "Water tap: hold a watering can or a water jug to fill it."; return; }
             // A capacity that can't be read stays 0. The "full" check is then skipped, and the
             // fill below adds 5 to whatever is there.
-            float capT = 0f; try { capT = held0.WaterContainerDefinition.Capacity; } catch { }
-            if (capT > 0f && held0.CurrentFillAmount >= capT - 0.01f) { Hint = "Water tap: it's already full."; return; }
+            float capacity = 0f; try { capacity = held.WaterContainerDefinition.Capacity; } catch { }
+            if (capacity > 0f && held.CurrentFillAmount >= capacity - 0.01f) { Hint = "Water tap: it's already full."; return; }
             Hint = $"[{FortifyApi.UseKey}] Fill it at the tap";
             if (!Use()) return;
             // Whatever you are holding, watering can or jug, gets filled to the top.
-            var held = held0;
+            try
             {
-                try
-                {
-                    held.SetFillAmount(capT > 0 ? capT : held.CurrentFillAmount + 5f);
-                    Say("Filled up.");
-                }
-                catch (Exception e) { CopperMesaCore.Log.Msg($"Copper Mesa: tap ({e.Message})."); }
+                held.SetFillAmount(capacity > 0 ? capacity : held.CurrentFillAmount + 5f);
+                Say("Filled up.");
             }
+            catch (Exception e) { CopperMesaCore.Log.Msg($"Copper Mesa: tap ({e.Message})."); }
         }
     }
 
