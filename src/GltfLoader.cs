@@ -69,7 +69,7 @@ namespace S2_CM.WoodKit
         }
 
         private static void AddNode(Node n, Transform parent, Dictionary<int, UnityEngine.Material> mats,
-            Dictionary<int, (UnityEngine.Mesh, UnityEngine.Material[])> meshes)
+            Dictionary<int, (UnityEngine.Mesh Mesh, UnityEngine.Material[] Mats)> meshes)
         {
             var go = new GameObject(string.IsNullOrEmpty(n.Name) ? "node" + n.LogicalIndex : n.Name);
             var t = go.transform;
@@ -84,10 +84,10 @@ namespace S2_CM.WoodKit
                 // Nodes that share a glTF mesh share the Unity mesh too.
                 if (!meshes.TryGetValue(n.Mesh.LogicalIndex, out var m))
                     meshes[n.Mesh.LogicalIndex] = m = MakeMesh(n.Mesh, mats);
-                if (m.Item1 != null)
+                if (m.Mesh != null)
                 {
-                    go.AddComponent<MeshFilter>().sharedMesh = m.Item1;
-                    go.AddComponent<MeshRenderer>().sharedMaterials = m.Item2;
+                    go.AddComponent<MeshFilter>().sharedMesh = m.Mesh;
+                    go.AddComponent<MeshRenderer>().sharedMaterials = m.Mats;
                 }
             }
             foreach (var c in n.VisualChildren) AddNode(c, t, mats, meshes);

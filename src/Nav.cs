@@ -140,7 +140,7 @@ namespace CopperMesaMod
         private static List<Kind> Kinds()
         {
             var list = new List<Kind>();
-            void add(int agentId, string kindName)
+            void Add(int agentId, string kindName)
             {
                 // Negative ids are skipped, including the -1 left when the name lookup throws.
                 if (agentId >= 0)
@@ -159,7 +159,7 @@ namespace CopperMesaMod
             {
                 var id = -1;
                 try { id = NavMeshUtility.GetNavMeshAgentID(known); } catch { }
-                add(id, known);
+                Add(id, known);
             }
             try
             {
@@ -171,7 +171,7 @@ namespace CopperMesaMod
                     var id = ag.agentTypeID;
                     var name = "agent " + id;
                     try { name = NavMesh.GetSettingsNameFromID(id); } catch { }
-                    add(id, name);
+                    Add(id, name);
                 }
             }
             catch { }
@@ -196,14 +196,13 @@ namespace CopperMesaMod
             // footprints as not-walkable boxes
             void Box(Vector3 worldCentre, Quaternion q, Vector3 size, int area)
             {
-                var s = new NavMeshBuildSource
+                src.Add(new NavMeshBuildSource
                 {
                     shape = NavMeshBuildSourceShape.Box,
                     size = size,
                     transform = Matrix4x4.TRS(worldCentre, q, Vector3.one),
                     area = area,
-                };
-                src.Add(s);
+                });
             }
             // W takes x, z and then height. This is a 330 by 270 slab centred on local (-10, 0),
             // one unit thick with its top at local height 0, in area 0 (walkable).
@@ -367,12 +366,12 @@ namespace CopperMesaMod
             try
             {
                 var s = new StringBuilder("Copper Mesa: by bus from the Hyland Point stop to Main Street and back:");
-                var fromH = Stop.NpcGate + new Vector3(-12f, 0f, 0f);
-                var toH = Place.W(-40f, 7.5f, 0.1f);
+                var fromStop = Stop.NpcGate + new Vector3(-12f, 0f, 0f);
+                var toTown = Place.W(-40f, 7.5f, 0.1f);
                 foreach (var l in Lines)
                 {
                     var filter = Filter(l.Agent);
-                    if (!NavMesh.SamplePosition(fromH, out var a, 8f, filter) || !NavMesh.SamplePosition(toH, out var b, 4f, filter))
+                    if (!NavMesh.SamplePosition(fromStop, out var a, 8f, filter) || !NavMesh.SamplePosition(toTown, out var b, 4f, filter))
                     {
                         s.Append(" ").Append(l.Kind).Append(" (no spot);"); continue;
                     }
@@ -501,15 +500,15 @@ namespace CopperMesaMod
                 var agent = w.Agent;
                 // Acts only while the agent is on a link whose ends match a bus line.
                 if (agent == null || !agent.enabled || !agent.isOnNavMesh || !agent.isOnOffMeshLink) return;
-                var linkId = agent.currentOffMeshLinkData;
-                var line = Match(linkId.startPos, linkId.endPos);
+                var linkData = agent.currentOffMeshLinkData;
+                var line = Match(linkData.startPos, linkData.endPos);
                 if (line == null) return; // a game link
                 // put him down at the far end and finish the link by hand
                 var auto = agent.autoTraverseOffMeshLink;
                 // Automatic traversal is switched off while he is moved and the link is completed,
                 // then set back to what it was.
                 agent.autoTraverseOffMeshLink = false;
-                var endMark = linkId.endPos;
+                var endMark = linkData.endPos;
                 // baseOffset lifts the transform so the agent stands on the walkway at the far
                 // end.
                 agent.transform.position = endMark + Vector3.up * agent.baseOffset;
@@ -530,9 +529,9 @@ namespace CopperMesaMod
             try
             {
                 // If the method is not found, nothing is patched and nothing is logged.
-                var mOwn = AccessTools.Method(typeof(NPCMovement), "Update");
-                if (mOwn != null)
-                    h.Patch(mOwn, prefix: new HarmonyMethod(typeof(Nav), nameof(BeforeMovementUpdate)));
+                var update = AccessTools.Method(typeof(NPCMovement), "Update");
+                if (update != null)
+                    h.Patch(update, prefix: new HarmonyMethod(typeof(Nav), nameof(BeforeMovementUpdate)));
             }
             catch (Exception e)
             {

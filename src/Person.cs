@@ -43,7 +43,7 @@ namespace CopperMesaMod
 
     // Where the town is in the world and how the player is moved there.
     //
-    // Everything in town is LOCAL (x/z/yaw straight out of CopperMesaTown.json)
+    // Everything in town is LOCAL (x/z/yaw straight out of layout.json)
     // and only becomes a world position with +Origin, which lets the whole
     // thing move from this one file.
     //

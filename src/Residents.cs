@@ -113,12 +113,12 @@ namespace CopperMesaMod
         };
 
         // The people on the place, each in their garments; picked up again with the save.
-        private static readonly List<NPC> _game = new();
+        private static readonly List<NPC> _npcs = new();
         /// <summary>
         /// Starts at -1 so the first Update always rebuilds, since a real count is never negative.
         /// The catch in Update sets it back to -1 to force the same rebuild.
         /// </summary>
-        private static int _gameFor = -1;
+        private static int _npcsFor = -1;
         /// <summary>
         /// Cleared on every rebuild so newly cached residents also get the bus-stop override.
         /// </summary>
@@ -145,12 +145,12 @@ namespace CopperMesaMod
             // The index must be 0 to 5; anything else throws.
             Person p = People[i];
             // Callers read these by position: home, then morning, afternoon and evening.
-            return new[] { bc(p.Home), bc(p.Morning), bc(p.Afternoon), bc(p.Evening) };
+            return new[] { ToWorld(p.Home), ToWorld(p.Morning), ToWorld(p.Afternoon), ToWorld(p.Evening) };
         }
         /// <summary>
         /// Town-plane coordinates go to Place.W with the Vector2's y as the second argument.
         /// </summary>
-        internal static Vector3 bc(Vector2 v) => Place.W(v.x, v.y);
+        internal static Vector3 ToWorld(Vector2 v) => Place.W(v.x, v.y);
 
         /// <summary>Dress a resident the way the game dresses its own people: the look's body and face, then each garment in its colour.</summary>
         public static void Dress(NPCPrefabBuilder.AvatarDefaultsBuilder av, Person p)
@@ -188,24 +188,24 @@ namespace CopperMesaMod
             // half-built list.
             try
             {
-                if (_gameFor != Spawned.Count || (_game.Count > 0 && _game[0] == null))
+                if (_npcsFor != Spawned.Count || (_npcs.Count > 0 && _npcs[0] == null))
                 {
                     // The count is recorded even when some residents yield no NPC, so those are
                     // not retried until the count changes.
-                    _gameFor = Spawned.Count; _game.Clear(); _dealSpotSet = false;
+                    _npcsFor = Spawned.Count; _npcs.Clear(); _dealSpotSet = false;
                     // Residents without a game object or NPC component are skipped, so the cache
                     // can be shorter than Spawned.
-                    foreach (var s in Spawned) { NPC n = s?.gameObject != null ? s.gameObject.GetComponent<NPC>() : null; if (n != null) _game.Add(n); }
+                    foreach (var s in Spawned) { NPC n = s?.gameObject != null ? s.gameObject.GetComponent<NPC>() : null; if (n != null) _npcs.Add(n); }
                 }
-                if (_game.Count == 0) return;          // nobody spawned yet - nothing to manage
+                if (_npcs.Count == 0) return;          // nobody spawned yet - nothing to manage
                 Park(!Town.Active);                    // toggle off: residents go quiet in their own places; on: they get on with their days
-                S2_CM.WoodKit.Locals.Keep(_game, "Copper Mesa");     // schedule-independent - the town has to hold its people through nights and keep-in-place mishaps
-                Marks.Update(_game);
+                S2_CM.WoodKit.Locals.Keep(_npcs, "Copper Mesa");     // schedule-independent - the town has to hold its people through nights and keep-in-place mishaps
+                Marks.Update(_npcs);
                 // The scene-wide bench search repeats at most every 10 seconds until a bench has
                 // been found.
                 if (!_dealSpotSet && Time.unscaledTime >= _dealSpotAt) { _dealSpotAt = Time.unscaledTime + 10f; SetDealSpot(); }
             }
-            catch { _gameFor = -1; }
+            catch { _npcsFor = -1; }
         }
 
         /// <summary>Switch the residents off while Copper Mesa is off: each one's schedule pauses and they idle in place (the town switch should leave nobody walking around).</summary>
@@ -275,7 +275,7 @@ namespace CopperMesaMod
             // later.
             if (bench == null) return;
             int set = 0;
-            foreach (NPC n in _game)
+            foreach (NPC n in _npcs)
             {
                 if (n == null) continue;
                 // An existing override component is reused so repeated runs never stack a second
@@ -293,7 +293,7 @@ namespace CopperMesaMod
         public static void LinesReady()
         {
             int done = 0;
-            foreach (NPC n in _game)
+            foreach (NPC n in _npcs)
             {
                 try
                 {
@@ -318,7 +318,7 @@ namespace CopperMesaMod
             // Straight-line distance decides, and on a tie the earlier resident in the cache stays
             // picked.
             float best = float.MaxValue;
-            foreach (NPC n in _game)
+            foreach (NPC n in _npcs)
             {
                 if (n == null) continue;
                 float d = Vector3.Distance(me, n.transform.position);
@@ -338,7 +338,7 @@ namespace CopperMesaMod
         public static void DevLog()
         {
             var sb = new System.Text.StringBuilder("Copper Mesa residents:");
-            foreach (NPC n in _game)
+            foreach (NPC n in _npcs)
             {
                 if (n == null) continue;
                 Vector3 p = n.transform.position;

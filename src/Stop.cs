@@ -91,7 +91,7 @@ namespace CopperMesaMod
                 // The lamp has its own try, so a failure here still leaves the rider, sign and car
                 // points set below.
                 var pole = FortifyApi.Mat("cm_stop_lamppole", new Color(0.20f, 0.21f, 0.22f), 0.5f, 0.4f);
-                var headCol = FortifyApi.Emissive("cm_stop_lamphead", new Color(1.0f, 0.92f, 0.75f),
+                var head = FortifyApi.Emissive("cm_stop_lamphead", new Color(1.0f, 0.92f, 0.75f),
                     new Color(1.0f, 0.85f, 0.55f) * 0.9f, 0.4f);
                 var rootT = _root.transform;
                 FortifyApi.Part(rootT, PrimitiveType.Cylinder, new Vector3(-3.4f, 2.4f, 1.2f),
@@ -99,7 +99,7 @@ namespace CopperMesaMod
                 FortifyApi.Part(rootT, PrimitiveType.Cube, new Vector3(-2.85f, 4.75f, 1.2f),
                     new Vector3(1.2f, 0.08f, 0.08f), pole);                           // arm reaching over the road
                 FortifyApi.Part(rootT, PrimitiveType.Cube, new Vector3(-2.3f, 4.65f, 1.2f),
-                    new Vector3(0.38f, 0.12f, 0.26f), headCol);                       // lit head
+                    new Vector3(0.38f, 0.12f, 0.26f), head);                          // lit head
                 // a real light casting a pool onto the shelter
                 var hl = new GameObject("cm_stop_light");
                 hl.transform.SetParent(rootT, false);
